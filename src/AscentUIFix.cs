@@ -6,6 +6,7 @@
  * config entry is looked up once and cached, but its value is read fresh on every refresh.
  */
 using System;
+using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using System.Reflection;

@@ -85,48 +85,4 @@ namespace SomeTweaks.Features
 
         private sealed class HostBehaviour : MonoBehaviour { }
     }
-
-    [HarmonyPatch]
-    internal static class PauseMenuMainPagePatches
-    {
-        // Every menu open: ensure wrapper -> reset scroll -> defer layout recalc.
-        [HarmonyPostfix]
-        [HarmonyPatch(typeof(PauseMenuMainPage), "OnEnable")]
-        private static void OnEnable_Postfix(PauseMenuMainPage __instance)
-        {
-            // Any exception is logged and swallowed, so it never escapes into the game's OnEnable.
-            try
-            {
-                if (!PauseMenuScroll.Active) return;
-
-                PauseScrollBuilder.EnsureScrollWrapper(__instance);
-                PauseScrollBuilder.OnMenuOpened(__instance);
-                PauseScrollBuilder.ScheduleDeferredRefresh(__instance);
-            }
-            catch (Exception e)
-            {
-                Plugin.Log.LogError($"[PauseMenuScroll] OnEnable hook failed: {e}");
-            }
-        }
-
-        [HarmonyPostfix]
-        [HarmonyPatch(typeof(PauseMenuMainPage), "Start")]
-        private static void Start_Postfix(PauseMenuMainPage __instance)
-        {
-            try
-            {
-                if (!PauseMenuScroll.Active) return;
-
-                // Unity calls OnEnable before Start, so on the first show this runs after the
-                // OnEnable hook. EnsureScrollWrapper must therefore accept being called again on a
-                // menu that is already wrapped.
-                PauseScrollBuilder.EnsureScrollWrapper(__instance);
-                PauseScrollBuilder.RefreshScrollState(__instance);
-            }
-            catch (Exception e)
-            {
-                Plugin.Log.LogError($"[PauseMenuScroll] Start hook failed: {e}");
-            }
-        }
-    }
 }

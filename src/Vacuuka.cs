@@ -214,7 +214,7 @@ namespace SomeTweaks.Features
         {
             // The prompt names the mode the right click would switch to.
             if (item != null && item.TryGetComponent(out VacuukaState state))
-                __result = Loc.Get(state.Active ? Loc.Key.Antizooka_SECONDARY_OFF : Loc.Key.Antizooka_SECONDARY_ON);
+                __result = Loc.Get(state.Active ? Loc.Key.NormalMode : Loc.Key.CleaningMode);
         }
 
         [HarmonyPatch(typeof(Peak.Action_Antizooka), nameof(Peak.Action_Antizooka.RunAction))]
@@ -518,7 +518,7 @@ namespace SomeTweaks.Features
                 foreach (Collider hit in Physics.OverlapSphere(pos, radius, ~0, QueryTriggerInteraction.Ignore))
                 {
                     Item item = null;
-                    if (!Item.TryGetItemFromCollider(hit, ref item) || item == null) continue;
+                    if (!Item.TryGetItemFromCollider(hit, out item) || item == null) continue;
                     // Only items lying on the ground are affected.
                     if (item.itemState != ItemState.Ground) continue; // Items held by a player are not destroyed
                     if (!destroyed.Add(item)) continue;               // Prevent double registration with multiple colliders

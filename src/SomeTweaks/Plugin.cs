@@ -55,6 +55,7 @@ namespace SomeTweaks
             AscentUIFix.Init(Config, _harmony);
             SceneSwitchFade.Init(Config, _harmony);
             StuckLoadFix.Init(Config, _harmony);
+            MyBananaSupport.Init(Config, _harmony);
             Log.LogInfo($"{Name} {Version} loaded");
         }
     }
