@@ -52,12 +52,8 @@ namespace UnityEngine
             while (Time.time < end) Frame();
         }
 
-        /// <summary>Loads a scene by name at once, as SceneManager.LoadScene does; build fills it before sceneLoaded fires.</summary>
-        public static void LoadScene(string name, Action build = null)
-        {
-            if (build != null) SceneContents[name] = build;
-            SceneManager.LoadScene(name);
-        }
+        /// <summary>Loads a scene by name at once, as SceneManager.LoadScene does; build (else SceneContents) fills it before sceneLoaded fires.</summary>
+        public static void LoadScene(string name, Action build = null) => SceneManager.Load(name, build);
 
         /// <summary>The application gains or loses focus: Application.isFocused and OnApplicationFocus.</summary>
         public static void SetFocus(bool focus)
@@ -275,12 +271,12 @@ namespace UnityEngine.SceneManagement
         public static Scene GetActiveScene() => new Scene(ActiveHandle);
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => Load(sceneName);
-        public static AsyncOperation LoadSceneAsync(string sceneName) => new AsyncOperation(() => Load(sceneName));
+        public static void LoadScene(string sceneName, LoadSceneMode mode) => Load(sceneName, null);
+        public static AsyncOperation LoadSceneAsync(string sceneName) => new AsyncOperation(() => Load(sceneName, null));
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => LoadSceneAsync(sceneName);
 
         /// <summary>Replaces the active scene: its objects go (DontDestroyOnLoad ones stay), the new one is filled and announced.</summary>
-        private static void Load(string sceneName)
+        internal static void Load(string sceneName, Action build)
         {
             var old = GetActiveScene();
             foreach (var root in old.GetRootGameObjects()) root.DestroyNow();
@@ -291,7 +287,7 @@ namespace UnityEngine.SceneManagement
             sceneUnloaded?.Invoke(old);
             var scene = new Scene(handle);
             activeSceneChanged?.Invoke(old, scene);
-            if (EngineLoop.SceneContents.TryGetValue(sceneName, out var build)) build();
+            if (build != null || EngineLoop.SceneContents.TryGetValue(sceneName, out build)) build();
             sceneLoaded?.Invoke(scene, LoadSceneMode.Single);
         }
     }
