@@ -1,4 +1,5 @@
 using System.IO;
+using SomeTweaks.Features;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -55,6 +56,21 @@ namespace SomeTweaks.Tests
                 Assert.False(waterfall.enabled);
             }
             finally { enabled.Value = true; }
+        }
+
+        [Fact]
+        public void LocFollowsTheGameLanguageAndFallsBackToTheKeyName()
+        {
+            try
+            {
+                LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.Japanese;
+                Assert.Equal("風船", Loc.Get(Loc.Key.BalloonName));
+                Assert.Equal("割る", Loc.Get(Loc.Key.BalloonInteract));
+                LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.English;
+                Assert.Equal("Balloon", Loc.Get(Loc.Key.BalloonName));
+                Assert.Equal("99", Loc.Get((Loc.Key)99));
+            }
+            finally { LocalizedText.CURRENT_LANGUAGE = LocalizedText.Language.English; }
         }
     }
 }
