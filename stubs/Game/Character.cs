@@ -121,9 +121,16 @@ public class Character : MonoBehaviourPun
     /// <summary>True when the game's own gravity applies (not held up by a rope, vine or carrier).</summary>
     public bool CheckGravity() => !data.isClimbingAnything && data.carrier == null;
 
-    /// <summary>Pushes every body part within the radius of the position.</summary>
+    /// <summary>Sends the push to every client (to this one directly when the character has no view).</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddForceAtPosition(Vector3 force, Vector3 forcePosition, float radius)
+    {
+        if (photonView != null) photonView.RPC(nameof(RPCA_AddForceAtPosition), RpcTarget.All, force, forcePosition, radius);
+        else RPCA_AddForceAtPosition(force, forcePosition, radius);
+    }
+
+    /// <summary>Pushes every body part within the radius of the position.</summary>
+    public void RPCA_AddForceAtPosition(Vector3 force, Vector3 forcePosition, float radius)
     {
         foreach (var part in GetComponentsInChildren<Bodypart>())
         {
@@ -351,6 +358,8 @@ public class CharacterAfflictions : MonoBehaviour
     public void ClearPoisonAfflictions()
     {
         afflictionList.RemoveAll(a => a is Affliction_PoisonOverTime || a is Affliction_ZombieBite);
+        // The owner syncs its afflictions to the others after every clear.
+        if (character != null && character.photonView != null) character.photonView.RPC("RPCA_SyncAfflictions", RpcTarget.Others, afflictionList.Count);
     }
 }
 
