@@ -17,10 +17,9 @@ public class TrashBinTests
     internal static void Near(Vector3 expected, Vector3 actual) => Assert.True(expected == actual, $"expected {expected}, got {actual}");
     internal static GameObject Find(string name) => Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None).FirstOrDefault(g => g.name == name);
 
-    /// <summary>An empty scene, no recorded sends, and no Airport contents left for other tests.</summary>
+    /// <summary>An empty scene and no recorded sends.</summary>
     internal static void Clean()
     {
-        EngineLoop.SceneContents.Remove("Airport");
         EngineLoop.LoadScene("Test");
         OfflineRoom.SentEvents.Clear();
         OfflineRoom.SentRpcs.Clear();
