@@ -107,8 +107,8 @@ namespace SomeTweaks.Tests
             EngineLoop.LoadScene("Test");
             var handler = RetrievableResourceSingleton<LoadingScreenHandler>.Instance;
             var enabled = _plugin.Entry<bool>("StuckLoadFix", "Enabled");
-            bool ran = false;
-            handler.Load(LoadingScreen.LoadingScreenType.Basic, () => ran = true, Frames(1000));
+            bool ran = false, staleRan = false;
+            handler.Load(LoadingScreen.LoadingScreenType.Basic, () => staleRan = true, Frames(20));
             EngineLoop.Step(2);
             Assert.False(PhotonNetwork.IsMessageQueueRunning);
             try
@@ -131,6 +131,8 @@ namespace SomeTweaks.Tests
                 EngineLoop.Step(5);
                 Assert.True(ran);
                 Assert.False(LoadingScreenHandler._loading);
+                EngineLoop.Step(20);
+                Assert.False(staleRan);
             }
             finally
             {

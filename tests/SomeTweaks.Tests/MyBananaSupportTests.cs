@@ -62,6 +62,14 @@ namespace SomeTweaks.Tests
             return new RemotePlayer { Character = character, Syncer = syncer, Hip = parts[0].Rig, Arm = parts[1].Rig, Camera = cam.transform };
         }
 
+        /// <summary>Moves the camera, runs three frames and tells whether the player's ragdoll is frozen.</summary>
+        private static bool FrozenWithCameraAt(RemotePlayer r, float z)
+        {
+            r.Camera.position = new Vector3(0, 0, z);
+            EngineLoop.Step(3);
+            return r.Hip.isKinematic;
+        }
+
         [Fact]
         public void AFarRemotePlayerIsPosedFromSyncDataAndGetsPhysicsBackWhenNear()
         {
@@ -93,10 +101,43 @@ namespace SomeTweaks.Tests
         }
 
         [Fact]
+        public void BetweenPacketsTheHipIsPlacedFromSyncDataInsteadOfTheGamesFixedUpdate()
+        {
+            var r = Build();
+            r.Syncer.sinceLastPackageUpdate = 0f;
+            r.Hip.linearVelocity = Vector3.one; // the game's FixedUpdate would set it every tick
+            // Each tick places the hip by the time since the packet; each frame draws it between the last two ticks.
+            float prev = 0f, cur = 0f;
+            int ticks = 0;
+            for (int i = 0; i < 6; i++)
+            {
+                float since = r.Syncer.sinceLastPackageUpdate, fixedTime = Time.fixedTime;
+                EngineLoop.Step();
+                if (Time.fixedTime != fixedTime)
+                {
+                    prev = ticks++ == 0 ? Mathf.Lerp(48f, 50f, since * 10f) : cur;
+                    cur = Mathf.Lerp(48f, 50f, since * 10f);
+                }
+                if (ticks == 0) continue;
+                Assert.Equal(Mathf.Lerp(prev, cur, (Time.time - Time.fixedTime) / Time.fixedDeltaTime), r.Hip.position.z, 3);
+            }
+            Assert.InRange(cur, 49f, 49.9f);
+            Assert.Equal(Vector3.one, r.Hip.linearVelocity);
+        }
+
+        [Fact]
         public void PlayersThatMustKeepPhysicsAreReleasedOrNeverFrozen()
         {
             var enabled = _plugin.Entry<bool>("MyBananaSupport", "Enabled");
             var r = Build();
+            r.Character.photonView.OwnerActorNr = PhotonNetwork.LocalPlayer.ActorNumber;
+            EngineLoop.Step(3);
+            Assert.False(r.Hip.isKinematic);
+            r.Character.photonView.OwnerActorNr = 2;
+            r.Syncer.RemoteValue = Optionable<CharacterSyncData>.None;
+            EngineLoop.Step(3);
+            Assert.False(r.Hip.isKinematic);
+            r.Syncer.RemoteValue = Optionable<CharacterSyncData>.Some(Remote);
             r.Character.data.dead = true;
             EngineLoop.Step(3);
             Assert.False(r.Hip.isKinematic);
@@ -119,6 +160,22 @@ namespace SomeTweaks.Tests
             finally { enabled.Value = true; }
         }
 
+        [Fact]
+        public void ANearDistanceNotBelowFarDistanceWarnsAndFarDistanceLessOneIsUsed()
+        {
+            var near = _plugin.Entry<float>("MyBananaSupport", "NearDistance");
+            var r = Build();
+            EngineLoop.Step(3);
+            try
+            {
+                near.Value = 15f;
+                Assert.Contains("[MyBananaSupport] NearDistance (15) is not smaller than FarDistance (12). Using 11 instead.", _plugin.Log);
+                Assert.True(FrozenWithCameraAt(r, 38.5f));
+                Assert.False(FrozenWithCameraAt(r, 39.5f));
+            }
+            finally { near.Value = 10f; }
+        }
+
         [BepInPlugin("my.calvarix.MyBananaDontHurtMe", "MyBananaDontHurtMe", "1.0.0")]
         private sealed class MyBananaDontHurtMe : BaseUnityPlugin
         {
@@ -135,17 +192,11 @@ namespace SomeTweaks.Tests
             resolved.SetValue(null, false);
             try
             {
-                r.Camera.position = new Vector3(0, 0, 35);
-                EngineLoop.Step(3);
-                Assert.True(r.Hip.isKinematic);
+                Assert.True(FrozenWithCameraAt(r, 35));
                 Assert.Contains("[MyBananaSupport] MyBananaDontHurtMe found. Ragdolls are handed over to it near its full-speed update distance.", _plugin.Log);
 
-                r.Camera.position = new Vector3(0, 0, 30.5f);
-                EngineLoop.Step(3);
-                Assert.False(r.Hip.isKinematic);
-                r.Camera.position = new Vector3(0, 0, 31.5f);
-                EngineLoop.Step(3);
-                Assert.False(r.Hip.isKinematic);
+                Assert.False(FrozenWithCameraAt(r, 30.5f));
+                Assert.False(FrozenWithCameraAt(r, 31.5f));
             }
             finally
             {
