@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using BepInEx.Configuration;
@@ -47,6 +48,11 @@ internal static class BackflipItemFix
     /// </summary>
     static Coroutine? s_pending;
     static MonoBehaviour? s_pendingHost;
+    /// <summary>
+    /// Set while Reattach runs: attaches the item again if still held and turns its colliders back
+    /// on. A stopped coroutine runs no more of its code, so a later backflip calls it.
+    /// </summary>
+    static Action? s_endReattach;
 
     static Item? s_offItem;
     static int s_originalExclude;
@@ -106,9 +112,11 @@ internal static class BackflipItemFix
 
         MonoBehaviour host = character.refs.items;
         // Stopping the earlier routine leaves its item with collisions off; CollisionsOff restores
-        // that item before switching the new one off.
+        // that item before switching the new one off, and s_endReattach finishes a re-attach it
+        // left midway.
         if (s_pending != null && s_pendingHost != null)
             s_pendingHost.StopCoroutine(s_pending);
+        s_endReattach?.Invoke();
 
         CollisionsOff(character.data.currentItem);
         s_pendingHost = host;
@@ -304,6 +312,15 @@ internal static class BackflipItemFix
             if (colliders[i] != null) { wasEnabled[i] = colliders[i].enabled; colliders[i].enabled = false; }
 
         items.UnAttachItem();
+        bool attachDone = false;
+        s_endReattach = () =>
+        {
+            s_endReattach = null;
+            if (!attachDone && c != null && item != null && c.data.currentItem == item)
+                items.AttachItem(item);
+            for (int i = 0; i < colliders.Length; i++)
+                if (colliders[i] != null && wasEnabled[i]) colliders[i].enabled = true;
+        };
 
         // Move the item to the hold pose over a few physics frames, then attach it again.
         for (int frame = 0; frame < SettleFrames; frame++)
@@ -319,11 +336,10 @@ internal static class BackflipItemFix
         // Attached again only if still held; otherwise the item stays unattached.
         if (c != null && item != null && c.data.currentItem == item)
             items.AttachItem(item);
+        attachDone = true;
         // One more physics step in the attached pose before the colliders come back.
         yield return new WaitForFixedUpdate();
-
-        for (int i = 0; i < colliders.Length; i++)
-            if (colliders[i] != null && wasEnabled[i]) colliders[i].enabled = true;
+        s_endReattach();
     }
 
     // Parts snapped in SnapMode.Arms: shoulders to fingertips.

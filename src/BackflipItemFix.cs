@@ -74,6 +74,11 @@ namespace SomeTweaks.Features
         /// </summary>
         private static Coroutine s_pending;
         private static MonoBehaviour s_pendingHost;
+        /// <summary>
+        /// Set while Reattach runs: attaches the item again if still held and turns its colliders
+        /// back on. A stopped coroutine runs no more of its code, so a later backflip calls it.
+        /// </summary>
+        private static Action s_endReattach;
 
         // the item whose collisions are currently turned off for this fix, its excludeLayers before
         // it was changed, and the value applied (only restored if the game hasn't changed it since)
@@ -131,10 +136,12 @@ namespace SomeTweaks.Features
             if (c == null || !c.IsLocal || c.data.currentItem == null)
                 return;
             MonoBehaviour host = c.refs.items;
-            // A fix that is still waiting is stopped before the new one starts. If it had stripped
-            // a different item, that item is restored by CollisionsOff itself.
+            // A fix that is still running is stopped before the new one starts. If it had stripped
+            // a different item, that item is restored by CollisionsOff itself, and a re-attach it
+            // left midway is finished by s_endReattach.
             if (s_pending != null && s_pendingHost != null)
                 s_pendingHost.StopCoroutine(s_pending);
+            s_endReattach?.Invoke();
             CollisionsOff(c.data.currentItem);
             s_pendingHost = host;
             s_pending = host.StartCoroutine(Routine(c, __instance, c.data.currentItem));
@@ -392,6 +399,16 @@ namespace SomeTweaks.Features
                 }
             }
             items.UnAttachItem();
+            bool attachDone = false;
+            s_endReattach = () =>
+            {
+                s_endReattach = null;
+                if (!attachDone && c != null && item != null && c.data.currentItem == item)
+                    items.AttachItem(item);
+                for (int i = 0; i < colliders.Length; i++)
+                    if (colliders[i] != null && wasEnabled[i])
+                        colliders[i].enabled = true;
+            };
 
             // snap the pose and move the item to its hold position each physics step, then attach it again
             for (int frame = 0; frame < SettleFrames; frame++)
@@ -409,12 +426,11 @@ namespace SomeTweaks.Features
             }
             if (c != null && item != null && c.data.currentItem == item)
                 items.AttachItem(item);
+            attachDone = true;
 
             // keep the colliders disabled for one more physics step before turning them back on
             yield return new WaitForFixedUpdate();
-            for (int i = 0; i < colliders.Length; i++)
-                if (colliders[i] != null && wasEnabled[i])
-                    colliders[i].enabled = true;
+            s_endReattach();
         }
 
         private static void Snap(Character c)

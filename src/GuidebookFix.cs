@@ -81,11 +81,17 @@ internal static class GuidebookFix
         return false;
     }
 
+    // One 1x1 target shared by every disabled page, so repeated disables allocate nothing more.
+    private static RenderTexture s_disabledTarget;
+
     // ページが無効になるとき、描画カメラの出力先を小さな RT に差し替える
     private static void OnDisablePrefix(Guidebook __instance)
     {
         if (__instance.isSinglePage && __instance.renderCamera != null)
-            __instance.renderCamera.targetTexture = new RenderTexture(1, 1, 0);
+        {
+            if (s_disabledTarget == null) s_disabledTarget = new RenderTexture(1, 1, 0);
+            __instance.renderCamera.targetTexture = s_disabledTarget;
+        }
     }
 
     /// <summary>ToggleGuidebook_RPC — ページは開閉をここで直接扱い、ガイドブックは UpdatePageDisplay を省略するかだけ決める。</summary>

@@ -34,15 +34,18 @@ namespace SomeTweaks.Features
             }
 
             // A rope takes its runtime-spawned anchor along, and an anchor takes every
-            // runtime-spawned rope attached to it.
-            foreach (PhotonView v in new List<PhotonView>(doomed))
+            // runtime-spawned rope attached to it. An anchor taken along is checked in turn, so
+            // its other ropes go too.
+            var pending = new List<PhotonView>(doomed);
+            for (int i = 0; i < pending.Count; i++)
             {
+                PhotonView v = pending[i];
                 if (v.TryGetComponent(out Rope rope) && rope.attachedToAnchor != null)
                 {
                     PhotonView av = rope.attachedToAnchor.GetComponent<PhotonView>();
-                    if (av != null && av.isRuntimeInstantiated)
+                    if (av != null && av.isRuntimeInstantiated && doomed.Add(av))
                     {
-                        doomed.Add(av);
+                        pending.Add(av);
                     }
                 }
                 else if (v.TryGetComponent(out RopeAnchor anchor))

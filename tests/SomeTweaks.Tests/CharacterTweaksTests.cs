@@ -267,6 +267,22 @@ namespace SomeTweaks.Tests
         }
 
         [Fact]
+        public void ABackflipDuringTheReAttachGivesTheItemBackItsCollidersAndAttachment()
+        {
+            EngineLoop.LoadScene("Test");
+            var (c, anims, item) = Flipper();
+            anims.RPCA_PlayRemove(Flip, true);
+            EndEmote(anims);
+            for (int i = 0; i < 120 && item.colliders[0].enabled; i++) EngineLoop.Step();
+            Assert.False(item.colliders[0].enabled); // the re-attach is under way
+            anims.RPCA_PlayRemove(Flip, true); // still emoting: the new fix gives up after 8 s
+            EngineLoop.RunFor(9f);
+            Assert.True(item.colliders[0].enabled);
+            Assert.Same(item, c.refs.items.attachedItem);
+            Assert.Equal(1 << 3, (int)item.rig.excludeLayers);
+        }
+
+        [Fact]
         public void BackflipItemFixSkipsOtherCases()
         {
             EngineLoop.LoadScene("Test");
