@@ -82,17 +82,16 @@ namespace SomeTweaks.Features
             float targetTop = contentTop - content.InverseTransformPoint(corners[1]).y;
             float targetBottom = contentTop - content.InverseTransformPoint(corners[0]).y;
 
-            const float margin = 12f;
             // A normalized position of 1 is the top. With maxScroll 400 and a position of 0.75,
             // scrolled is 100 units below the top.
             float scrolled = (1f - _scrollRect.verticalNormalizedPosition) * maxScroll;
             float viewBottom = scrolled + viewH;
 
             float desired = scrolled;
-            if (targetTop < scrolled + margin)
-                desired = targetTop - margin;
-            else if (targetBottom > viewBottom - margin)
-                desired = (targetBottom - viewH) + margin;
+            if (targetTop < scrolled + PauseMenuScroll.FocusPadding)
+                desired = targetTop - PauseMenuScroll.FocusPadding;
+            else if (targetBottom > viewBottom - PauseMenuScroll.FocusPadding)
+                desired = (targetBottom - viewH) + PauseMenuScroll.FocusPadding;
 
             desired = Mathf.Clamp(desired, 0f, maxScroll);
             // Changes under half a unit are skipped to avoid needless writes.

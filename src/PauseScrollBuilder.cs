@@ -162,7 +162,6 @@ namespace SomeTweaks.Features
                                                   RectTransform container, RectTransform holder,
                                                   int buttonCount)
         {
-            var spanRatio = SpanSettledRatio;
             // The probe starts at float.MaxValue, so the first frame never counts as stable.
             var lastProbe = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
             int stableFrames = 0;
@@ -182,20 +181,20 @@ namespace SomeTweaks.Features
                 var probe = resume.transform.position;
                 // True when the resume button moved less than 0.5 world units since the previous
                 // frame. stableFrames counts consecutive frames like that.
-                bool moved = Vector3.Distance(probe, lastProbe) < 0.5f;
+                bool stayedStill = Vector3.Distance(probe, lastProbe) < 0.5f;
                 lastProbe = probe;
-                if (moved) stableFrames++; else stableFrames = 0;
+                if (stayedStill) stableFrames++; else stableFrames = 0;
 
                 if (TryMeasureSpanWorld(container, out var span))
                 {
                     // The settled span must be taller than a couple of button rows, and the
                     // resume button must have stayed put for a couple of frames.
-                    float rowHeight = resume.transform is RectTransform b0
-                        ? WorldHeight(b0) : 0f;
+                    float rowHeight = resume.transform is RectTransform resumeRect
+                        ? WorldHeight(resumeRect) : 0f;
                     // Example: a 40-unit button row needs a span above 72 (40 × 1.8). With no
                     // usable row height, the span must exceed 120.
                     bool settled = rowHeight > 1f
-                        ? span.Height > rowHeight * spanRatio
+                        ? span.Height > rowHeight * SpanSettledRatio
                         : span.Height > 120f;
                     // With the float.MaxValue start, this needs at least three probes in a row,
                     // each within 0.5 of the one before.
@@ -245,7 +244,7 @@ namespace SomeTweaks.Features
             // The button's world position before wrapping, compared after wrapping by the
             // corruption guard.
             var beforeButton = page.resumeButton != null ? page.resumeButton.transform : container;
-            var editionBefore = beforeButton.position;
+            var positionBefore = beforeButton.position;
 
             // --- State up front so TryUnwrap can undo anything below ---
             var state = new WrapState
@@ -358,7 +357,7 @@ namespace SomeTweaks.Features
 
             // --- Corruption guard ---
             Canvas.ForceUpdateCanvases();
-            float drift = Vector3.Distance(beforeButton.position, editionBefore);
+            float drift = Vector3.Distance(beforeButton.position, positionBefore);
             // More than 40 world units of movement means the reparent disturbed the layout. The
             // whole wrapper is then reverted.
             if (drift > 40f)
@@ -448,7 +447,7 @@ namespace SomeTweaks.Features
             if (scrollReady && TryMeasureSpanWorld(s.Container, out var span))
             {
                 float rowWorldHeight = page.resumeButton != null
-                    && page.resumeButton.transform is RectTransform rb0 ? WorldHeight(rb0) : 0f;
+                    && page.resumeButton.transform is RectTransform resumeRect ? WorldHeight(resumeRect) : 0f;
                 bool looksSettled = rowWorldHeight > 1f
                     ? span.Height > rowWorldHeight * SpanSettledRatio
                     : span.Height > 120f;
@@ -463,22 +462,22 @@ namespace SomeTweaks.Features
 
             // 2) If the canvas changed size since the viewport was placed (resolution change,
             //    window resize), re-place the viewport.
-            float canvasHGVS = CanvasHeight(s);
+            float canvasHeight = CanvasHeight(s);
             // A canvas height of 0 means none was found, and that never counts as a resize. Height
             // changes of 2 world units or less are ignored.
-            bool canvasResized = canvasHGVS > 1f
-                && Mathf.Abs(canvasHGVS - s.CanvasHeightAtPlacement) > 2f;
+            bool canvasResized = canvasHeight > 1f
+                && Mathf.Abs(canvasHeight - s.CanvasHeightAtPlacement) > 2f;
 
             // The span must be taller than 120 world units before the viewport is re-placed from
             // it. Otherwise PendingReposition stays set for a later refresh.
             if ((s.PendingReposition || canvasResized) && scrollReady
-                && TryMeasureSpanWorld(s.Container, out var span2) && span2.Height > 120f)
+                && TryMeasureSpanWorld(s.Container, out var freshSpan) && freshSpan.Height > 120f)
             {
-                s.SpanTopWorldY = span2.TopY;
-                s.SpanCenterWorldX = span2.CenterX;
-                s.SpanWorldZ = span2.Z;
-                s.SpanWorldHeight = span2.Height;
-                s.SpanWorldWidth = span2.Width;
+                s.SpanTopWorldY = freshSpan.TopY;
+                s.SpanCenterWorldX = freshSpan.CenterX;
+                s.SpanWorldZ = freshSpan.Z;
+                s.SpanWorldHeight = freshSpan.Height;
+                s.SpanWorldWidth = freshSpan.Width;
                 PlaceViewportAbsolute(s, ViewportWorldWidth(s, rootScaleY),
                     ResolveVisibleWorldHeight(s));
                 s.PendingReposition = false;
@@ -598,8 +597,7 @@ namespace SomeTweaks.Features
                 if (cap > 1f) resolvedH = Mathf.Min(resolvedH, cap);
 
                 // Canvas-proportional cap. 0.80.
-                var canvasH_WORLD = canvasH;
-                float fitH = canvasH_WORLD * Mathf.Clamp01(0.8f);
+                float fitH = canvasH * Mathf.Clamp01(PauseMenuScroll.MaxViewportScreenFraction);
                 if (fitH > 1f) resolvedH = Mathf.Min(resolvedH, fitH);
             }
 
