@@ -49,7 +49,7 @@ public class FallDamageIndicator : MonoBehaviour
     private Transform? _uiRoot;
     private Image? _fill;
     private Image? _empty;
-    private TextMeshProUGUI? _distanceText;
+    private TextMeshProUGUI? _labelText;
 
     public static void Init(BepInEx.Configuration.ConfigFile config)
     {
@@ -203,15 +203,15 @@ public class FallDamageIndicator : MonoBehaviour
         // deadline has passed.
         _fill!.fillAmount = Mathf.Clamp01(1f - (_deadline - now) / leadTime);
         _fill.color = GaugeColor;
-        if (_distanceText != null)
+        if (_labelText != null)
         {
             var lm = s_label.Value;
-            _distanceText.enabled = lm != LabelMode.None;
-            _distanceText.color = GaugeColor; // ゲージと同じ色
+            _labelText.enabled = lm != LabelMode.None;
+            _labelText.color = GaugeColor; // ゲージと同じ色
             if (lm == LabelMode.TimeToImpact)
-                _distanceText.text = $"{Mathf.Max(0f, _deadline - now):F2} s"; // ゲージの満タン側（期限）までの残り秒
+                _labelText.text = $"{Mathf.Max(0f, _deadline - now):F2} s"; // ゲージの満タン側（期限）までの残り秒
             else if (lm == LabelMode.DistanceToImpact && predicted)
-                _distanceText.text = $"{impact.Distance:F1} m"; // 着地点までの距離（今回の予測）
+                _labelText.text = $"{impact.Distance:F1} m"; // 着地点までの距離（今回の予測）
         }
     }
 
@@ -282,7 +282,7 @@ public class FallDamageIndicator : MonoBehaviour
         _fill = null;
         _empty = null;
         _uiRoot = null;
-        _distanceText = null;
+        _labelText = null;
 
         // 既存のアイテム使用ゲージを丸ごと複製する
         UI_UseItemProgress? source = null;
@@ -307,12 +307,12 @@ public class FallDamageIndicator : MonoBehaviour
         _fill.enabled = false;
         if (_empty != null) _empty.enabled = false;
 
-        CreateDistanceText();
+        CreateLabelText();
         return true;
     }
 
     // 複製したゲージの上に数値テキストを作る
-    private void CreateDistanceText()
+    private void CreateLabelText()
     {
         var go = new GameObject("Distance", typeof(RectTransform));
         var rt = (RectTransform)go.transform;
@@ -338,19 +338,19 @@ public class FallDamageIndicator : MonoBehaviour
         rt.sizeDelta = new Vector2(width, height);
         rt.localPosition = new Vector3(topCenterInUi.x, topCenterInUi.y + gap, 0f);
 
-        _distanceText = go.AddComponent<TextMeshProUGUI>();
+        _labelText = go.AddComponent<TextMeshProUGUI>();
         var nameText = GUIManager.instance != null ? GUIManager.instance.interactNameText : null;
         if (nameText != null)
         {
-            _distanceText.font = nameText.font;
-            _distanceText.fontSharedMaterial = nameText.fontSharedMaterial;
+            _labelText.font = nameText.font;
+            _labelText.fontSharedMaterial = nameText.fontSharedMaterial;
         }
-        _distanceText.fontSize = 28f;
-        _distanceText.alignment = TextAlignmentOptions.Bottom; // 下端中央寄せ
-        _distanceText.color = GaugeColor;
-        _distanceText.raycastTarget = false;
-        _distanceText.text = "";
-        _distanceText.enabled = false;
+        _labelText.fontSize = 28f;
+        _labelText.alignment = TextAlignmentOptions.Bottom; // 下端中央寄せ
+        _labelText.color = GaugeColor;
+        _labelText.raycastTarget = false;
+        _labelText.text = "";
+        _labelText.enabled = false;
     }
 
     private void Show()
@@ -360,10 +360,10 @@ public class FallDamageIndicator : MonoBehaviour
         _fill.color = GaugeColor;
         _fill.enabled = true;
         if (_empty != null) _empty.enabled = true;
-        if (_distanceText != null)
+        if (_labelText != null)
         {
-            _distanceText.text = "";
-            _distanceText.enabled = s_label.Value != LabelMode.None;
+            _labelText.text = "";
+            _labelText.enabled = s_label.Value != LabelMode.None;
         }
 
         // Killing earlier tweens stops a restarted pop-in from fighting one still running.
@@ -378,7 +378,7 @@ public class FallDamageIndicator : MonoBehaviour
         _lostTimer = 0f;
         if (_fill != null) _fill.enabled = false;
         if (_empty != null) _empty.enabled = false;
-        if (_distanceText != null) _distanceText.enabled = false;
+        if (_labelText != null) _labelText.enabled = false;
     }
 
     // 予測シミュレーション: 体部位の平均速度から重力・移動力・抵抗・減衰を適用して進め、
@@ -517,7 +517,7 @@ public class FallDamageIndicator : MonoBehaviour
             var parts = c.refs.ragdoll != null ? c.refs.ragdoll.partList : null;
             if (m == null || parts == null || parts.Count == 0) return false;
 
-            var allForces = Vector3.zero;
+            var velocitySum = Vector3.zero;
             float dragSum = 0f;
             int partCount = 0;
             bool unityGravityOn = false;
@@ -527,7 +527,7 @@ public class FallDamageIndicator : MonoBehaviour
                 var bodypart = parts[i];
                 if (bodypart == null || bodypart.Rig == null) continue;
                 var rb = bodypart.Rig;
-                allForces += rb.linearVelocity;
+                velocitySum += rb.linearVelocity;
                 dragSum += rb.linearDamping;
                 unityGravityOn |= rb.useGravity;
                 partCount++;
@@ -536,7 +536,7 @@ public class FallDamageIndicator : MonoBehaviour
 
             if (partCount == 0 || s_shapes.Count == 0) return false;
 
-            InitialVel = allForces / partCount;
+            InitialVel = velocitySum / partCount;
             dragSum /= partCount; // 平均減衰
 
             var bounds = s_shapes[0].Bounds;
@@ -567,7 +567,7 @@ public class FallDamageIndicator : MonoBehaviour
 
             BalloonCount = c.refs.balloons != null ? c.refs.balloons.currentBalloonCount : 0;
             SinceGroundedCap = FallDamageIndicator.SinceGroundedCap(c, BalloonCount);
-            s_mask = (int)HelperFunctions.terrainMapMask;
+            s_mask = HelperFunctions.terrainMapMask;
             return true;
         }
 
@@ -628,15 +628,15 @@ public class FallDamageIndicator : MonoBehaviour
                 vel += (new Vector3(0f, gravity * gravityScale + s_unityG, 0f) + s_moveAccel) * dt;
                 vel *= s_dampMul;
 
-                Vector3 step1 = vel * dt;
-                float stepDist = step1.magnitude;
+                Vector3 stepOffset = vel * dt;
+                float stepDist = stepOffset.magnitude;
                 // The test sphere grows by half the step so it covers the whole sweep. The
                 // per-shape casts only run when it touches terrain.
                 if (stepDist > 1e-6f &&
-                    Physics.CheckSphere(s_bodyCenter + offset + step1 * 0.5f, s_bodyRadius + stepDist * 0.5f,
+                    Physics.CheckSphere(s_bodyCenter + offset + stepOffset * 0.5f, s_bodyRadius + stepDist * 0.5f,
                         s_mask, QueryTriggerInteraction.Ignore)) // 外接球で候補を絞ってから形状ごとにキャストする
                 {
-                    var tHit = CastFirstContact(offset, step1 / stepDist, stepDist);
+                    var tHit = CastFirstContact(offset, stepOffset / stepDist, stepDist);
                     if (tHit.collided)
                     {
                         if (Vector3.Angle(Vector3.up, tHit.normal) < MaxStandAngle)
@@ -658,7 +658,7 @@ public class FallDamageIndicator : MonoBehaviour
                     }
                 }
 
-                offset += step1;
+                offset += stepOffset;
                 // With zeroSteps 0, as passed from Update, velocity is never reset here.
                 if (step < zeroSteps) vel = Vector3.zero;
 

@@ -159,10 +159,10 @@ public class GazeOfCondor : MonoBehaviour
                 // y of the nearest point on the whole circle. A point at the centre counts as
                 // pointing up.
                 float nearY = centerY + (rr > 1e-6f ? v.y / rr : 1f) * _r;
-                bool branch = upper ? nearY >= 0f : nearY <= 0f;
+                bool onOwnSide = upper ? nearY >= 0f : nearY <= 0f;
                 // The nearest point lies on the lens's own side of the x axis, so the ring
                 // distance applies. Otherwise the nearest point is a corner.
-                if (branch) return Mathf.Abs(rr - _r);
+                if (onOwnSide) return Mathf.Abs(rr - _r);
                 return Mathf.Min(Vector2.Distance(p, new Vector2(-_corner, 0)), Vector2.Distance(p, new Vector2(_corner, 0)));
             }
         }

@@ -552,7 +552,7 @@ internal static class HeldItemSeeThrough
             var avg = AverageColor(original);
             clone.shader = BodyShader;
             // 3000 is the start of Unity's Transparent queue.
-            clone.renderQueue = 3000;
+            clone.renderQueue = (int)RenderQueue.Transparent;
             for (var i = 1; i <= 4; i++)
             {
                 SetAlpha(clone, Shader.PropertyToID("_Color" + i), 0f);
