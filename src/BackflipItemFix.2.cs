@@ -132,11 +132,11 @@ internal static class BackflipItemFix
         CollisionsOn("another backflip");
         if (item == null || item.rig == null) return;
         s_offItem = item;
-        s_originalExclude = (int)item.rig.excludeLayers;
+        s_originalExclude = item.rig.excludeLayers;
         // Every layer, not just the terrain.
         s_appliedExclude = -1;
         // -1 has all 32 bits set (0xFFFFFFFF), one bit per layer.
-        item.rig.excludeLayers = (LayerMask)s_appliedExclude;
+        item.rig.excludeLayers = s_appliedExclude;
         Log($"collisions off for {item.name} (excludeLayers 0x{s_originalExclude:X} -> 0x{s_appliedExclude:X})");
     }
 
@@ -149,7 +149,7 @@ internal static class BackflipItemFix
         // Never overwrite a change the game (or another mod) made while we were holding it off.
         if ((int)item.rig.excludeLayers == s_appliedExclude)
         {
-            item.rig.excludeLayers = (LayerMask)s_originalExclude;
+            item.rig.excludeLayers = s_originalExclude;
             Log($"collisions back on ({reason})");
         }
         else Log($"left collisions as they are; the game already changed them ({reason})");
@@ -279,7 +279,7 @@ internal static class BackflipItemFix
     // True while any part of the item pokes into the ground.
     static bool OverlapsTerrain(Item item)
     {
-        int mask = (int)HelperFunctions.terrainMapMask;
+        int mask = HelperFunctions.terrainMapMask;
         foreach (Collider col in item.colliders)
         {
             // Disabled and trigger colliders cannot push into the terrain, so they are skipped.
@@ -359,13 +359,13 @@ internal static class BackflipItemFix
             {
                 // Snap the arm parts and give the non-kinematic ones the hip's velocity, so the
                 // body's momentum is kept.
-                Vector3 platformVelocity = c.refs.hip != null && c.refs.hip.Rig != null ? c.refs.hip.Rig.linearVelocity : Vector3.zero;
+                Vector3 hipVelocity = c.refs.hip != null && c.refs.hip.Rig != null ? c.refs.hip.Rig.linearVelocity : Vector3.zero;
                 foreach (Bodypart bp in c.refs.ragdoll.partList)
                 {
                     if (bp == null || !ArmParts.Contains(bp.partType)) continue;
                     bp.SnapToAnim();
                     // Kinematic parts are left as they are, since their velocity is not simulated.
-                    if (bp.Rig != null && !bp.Rig.isKinematic) bp.Rig.linearVelocity = platformVelocity;
+                    if (bp.Rig != null && !bp.Rig.isKinematic) bp.Rig.linearVelocity = hipVelocity;
                 }
                 break;
             }

@@ -161,7 +161,7 @@ namespace SomeTweaks.Features
             if (item == null || item.rig == null)
                 return;
             s_offItem = item;
-            s_originalExclude = (int)item.rig.excludeLayers;
+            s_originalExclude = item.rig.excludeLayers;
             s_appliedExclude = -1;
             item.rig.excludeLayers = s_appliedExclude;
             Log($"collisions off for {item.name} (excludeLayers 0x{s_originalExclude:X} -> 0x{s_appliedExclude:X})");

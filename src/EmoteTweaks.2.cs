@@ -59,11 +59,11 @@ namespace SomeTweaks.Features
             int start = 8 * __instance.page;
             for (int i = 0; i < __instance.slices.Length; i++)
             {
-                int d = start + i;
+                int emoteIdx = start + i;
                 // The last page may run past the end of data or hold null entries, so both are
                 // checked before reading anim.
-                if (d < __instance.data.Length && __instance.data[d] != null
-                    && __instance.data[d].anim == PlayDead)
+                if (emoteIdx < __instance.data.Length && __instance.data[emoteIdx] != null
+                    && __instance.data[emoteIdx].anim == PlayDead)
                 {
                     s_playDeadPageShown = true;
                 }
@@ -192,11 +192,11 @@ namespace SomeTweaks.Features
             // together with GUIManager's font material.
             private void UseGameFont()
             {
-                TextMeshProUGUI ui = GUIManager.instance != null ? GUIManager.instance.interactNameText : null;
-                if (ui != null && _text != null && _text.font != ui.font)
+                TextMeshProUGUI gameFont = GUIManager.instance != null ? GUIManager.instance.interactNameText : null;
+                if (gameFont != null && _text != null && _text.font != gameFont.font)
                 {
-                    _text.font = ui.font;
-                    _text.fontSharedMaterial = ui.fontSharedMaterial;
+                    _text.font = gameFont.font;
+                    _text.fontSharedMaterial = gameFont.fontSharedMaterial;
                 }
             }
 

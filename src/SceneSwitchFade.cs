@@ -244,14 +244,14 @@ namespace SomeTweaks.Features
                 float settleStart = Time.realtimeSinceStartup;
                 while (Time.realtimeSinceStartup - settleStart < MaxSettleTime)
                 {
-                    Character ch2 = Character.localCharacter;
+                    Character current = Character.localCharacter;
                     // A missing or dead character will never settle, so the wait ends at once and
                     // does not hold the black screen for the full 4 seconds.
-                    if (ch2 == null || ch2.data == null || ch2.data.dead)
+                    if (current == null || current.data == null || current.data.dead)
                     {
                         break;
                     }
-                    if (ch2.data.currentRagdollControll >= 0.99f && ch2.data.isGrounded)
+                    if (current.data.currentRagdollControll >= 0.99f && current.data.isGrounded)
                     {
                         break;
                     }
