@@ -42,17 +42,16 @@ namespace SomeTweaks.Features
                 PhotonView v = pending[i];
                 if (v.TryGetComponent(out Rope rope) && rope.attachedToAnchor != null)
                 {
-                    PhotonView av = rope.attachedToAnchor.GetComponent<PhotonView>();
-                    if (av != null && av.isRuntimeInstantiated && doomed.Add(av))
+                    PhotonView anchorView = rope.attachedToAnchor.GetComponent<PhotonView>();
+                    if (anchorView != null && anchorView.isRuntimeInstantiated && doomed.Add(anchorView))
                     {
-                        pending.Add(av);
+                        pending.Add(anchorView);
                     }
                 }
                 else if (v.TryGetComponent(out RopeAnchor anchor))
                 {
                     // Scans every rope in the scene once for each anchor collected.
-                    Rope[] ropes = Object.FindObjectsByType<Rope>(FindObjectsSortMode.None);
-                    foreach (Rope r in ropes)
+                    foreach (Rope r in Object.FindObjectsByType<Rope>(FindObjectsSortMode.None))
                     {
                         if (r.attachedToAnchor == anchor && r.photonView != null &&
                             r.photonView.isRuntimeInstantiated)

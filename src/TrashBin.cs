@@ -244,7 +244,6 @@ namespace SomeTweaks.Features
 
         private static bool Blocked(List<Transform> group, Vector3 offset, HashSet<Collider> ignore)
         {
-            Item _;
             foreach (var t in group)
                 foreach (var c in OverlapsOf(t, offset))
                 {
@@ -511,8 +510,8 @@ namespace SomeTweaks.Features
                     // Hierarchy scaling makes the particles follow the copy's scaled transform.
                     main.scalingMode = ParticleSystemScalingMode.Hierarchy;
                 }
-                var ps2 = copy.GetComponent<ParticleSystem>();
-                if (ps2 != null) ps2.Play(true);
+                var rootParticles = copy.GetComponent<ParticleSystem>();
+                if (rootParticles != null) rootParticles.Play(true);
                 // The copy is removed after EffectLifetime, whether or not its particles have
                 // finished.
                 Object.Destroy(copy, EffectLifetime);

@@ -467,8 +467,8 @@ namespace SomeTweaks.Features
                 // the frame, which is after the SetActive(true) below. Without colliders the local
                 // copy cannot push or block anything, so item detection later relies on the
                 // computed radius.
-                foreach (Collider childColliders in go.GetComponentsInChildren<Collider>(true))
-                    Object.DestroyImmediate(childColliders);
+                foreach (Collider childCollider in go.GetComponentsInChildren<Collider>(true))
+                    Object.DestroyImmediate(childCollider);
 
                 // Remove PhotonViews so the local copy is never networked.
                 foreach (PhotonView view in go.GetComponentsInChildren<PhotonView>(true))
